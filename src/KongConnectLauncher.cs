@@ -67,9 +67,17 @@ static class KongConnectLauncher
                     }
                     if (!File.Exists(Path.Combine(staging, "KongConnect.ps1"))) throw new InvalidOperationException(Say("The release is missing its startup script.", "Bản cài thiếu file khởi động."));
                     // Directory.Move fails if the target exists, so a leftover folder without its
-                    // script is removed first.
-                    if (Directory.Exists(materializedFolder)) Directory.Delete(materializedFolder, true);
-                    Directory.Move(staging, materializedFolder);
+                    // script is removed first. A complete one that a concurrent launch moved in is
+                    // kept, and its move winning over ours is no failure.
+                    try
+                    {
+                        if (Directory.Exists(materializedFolder) && !File.Exists(static_path)) Directory.Delete(materializedFolder, true);
+                        Directory.Move(staging, materializedFolder);
+                    }
+                    catch (IOException)
+                    {
+                        if (!File.Exists(static_path)) throw;
+                    }
                 }
                 finally
                 {

@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 public class LauncherTests
@@ -96,6 +97,19 @@ public class LauncherTests
         Assert.Equal(0, Run("--verify", dataHome, out output));
         Assert.True(File.Exists(Path.Combine(release, "KongConnect.ps1")));
         Assert.False(File.Exists(Path.Combine(release, "leftover.txt")));
+    }
+
+    // Each launch that finds the new release not yet unpacked extracts it, and the first move in wins.
+    [Fact]
+    public async Task ConcurrentLaunchesOfANewReleaseAllSucceed()
+    {
+        string dataHome = NewDataHome();
+        Task<int>[] launches = new Task<int>[32];
+        for (int i = 0; i < launches.Length; i++)
+        {
+            launches[i] = Task.Factory.StartNew(() => { string output; return Run("--verify", dataHome, out output); }, TaskCreationOptions.LongRunning);
+        }
+        foreach (Task<int> launch in launches) Assert.Equal(0, await launch);
     }
 
     [Fact]
