@@ -50,10 +50,10 @@ static class KongConnectLauncher
 
             string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Product.Folder, "Releases");
             string materializedFolder = Path.Combine(root, Release + "-" + hash);
-            string static_path = Path.Combine(materializedFolder, "KongConnect.ps1");
+            string scriptPath = Path.Combine(materializedFolder, "KongConnect.ps1");
             // The script is moved in only with a complete extraction, so its presence marks a
             // finished folder and skips unpacking.
-            if (!File.Exists(static_path))
+            if (!File.Exists(scriptPath))
             {
                 // A GUID name keeps concurrent launches apart, and staying under the same root
                 // keeps the move on one volume.
@@ -71,12 +71,12 @@ static class KongConnectLauncher
                     // kept, and its move winning over ours is no failure.
                     try
                     {
-                        if (Directory.Exists(materializedFolder) && !File.Exists(static_path)) Directory.Delete(materializedFolder, true);
+                        if (Directory.Exists(materializedFolder) && !File.Exists(scriptPath)) Directory.Delete(materializedFolder, true);
                         Directory.Move(staging, materializedFolder);
                     }
                     catch (IOException)
                     {
-                        if (!File.Exists(static_path)) throw;
+                        if (!File.Exists(scriptPath)) throw;
                     }
                 }
                 finally
@@ -86,7 +86,7 @@ static class KongConnectLauncher
                     if (Directory.Exists(staging)) Directory.Delete(staging, true);
                 }
             }
-            if (!File.Exists(static_path))
+            if (!File.Exists(scriptPath))
                 throw new InvalidOperationException(Say(Product.Name + " could not find its startup script.", Product.Name + " không tìm thấy file khởi động."));
             if (verify) return 0;
 
@@ -108,7 +108,7 @@ static class KongConnectLauncher
             }
 
             string windowsPowerShell = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), @"System32\WindowsPowerShell\v1.0\powershell.exe");
-            ProcessStartInfo startInfo = new ProcessStartInfo(windowsPowerShell, "-NoProfile -STA -ExecutionPolicy Bypass -File \"" + static_path + "\"");
+            ProcessStartInfo startInfo = new ProcessStartInfo(windowsPowerShell, "-NoProfile -STA -ExecutionPolicy Bypass -File \"" + scriptPath + "\"");
             startInfo.UseShellExecute = false;
             startInfo.CreateNoWindow = true;
             startInfo.WorkingDirectory = materializedFolder;
