@@ -8,7 +8,7 @@ using System.Windows.Forms;
 
 static class KongConnectLauncher
 {
-    const string Release = "SubToAPIConnect-v1.0.0";
+    const string Release = "SubToAPIConnect-v" + Version.Text;
 
     /// <summary>
     /// Vietnamese is chosen only when the UI language is "vi", and English otherwise.
